@@ -11,7 +11,7 @@ namespace CastleBattle.Tests
             foreach (var args in new[] { new[] { "--data=/tmp/d", "--sandbox=/tmp/s" }, new[] { "--sandbox=/tmp/s", "--data=/tmp/d" } })
             {
                 Options o = Options.Parse(args);
-                Assert.Equal(Path.Combine("/tmp/s", "data"), o.Data);
+                Assert.Equal(Path.Combine(Path.GetFullPath("/tmp/s"), "data"), o.Data);
                 Assert.False(o.Portable);
             }
         }
