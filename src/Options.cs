@@ -37,13 +37,14 @@ namespace CastleBattle
                         o.Portable = true;
                         o.Carry(key, o.Origin);
                         break;
-                    case "--data":
+                    // A path option without a value is ignored, like an unknown key.
+                    case "--data" when val.Length > 0:
                         o.Data = Path.GetFullPath(val);
                         o.Portable = true;
                         break;
                     // A sandbox is a complete profile of its own, kept under one
                     // folder the caller can throw away.
-                    case "--sandbox":
+                    case "--sandbox" when val.Length > 0:
                         o.Sandbox = Path.GetFullPath(val);
                         o.Carry(key, o.Sandbox);
                         break;

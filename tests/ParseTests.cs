@@ -17,6 +17,14 @@ namespace CastleBattle.Tests
         }
 
         [Fact]
+        public void APathOptionWithoutAValueIsIgnored()
+        {
+            Options o = Options.Parse(new[] { "--data", "--sandbox", "/tmp/s" });
+            Assert.Null(o.Sandbox);
+            Assert.False(o.Portable);
+        }
+
+        [Fact]
         public void OriginDropsATrailingSlashIsPortableAndCarriedAndKeysMatchWithoutCase()
         {
             Options o = Options.Parse(new[] { "--ORIGIN=http://localhost:9/" });
