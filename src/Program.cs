@@ -26,7 +26,7 @@ namespace CastleBattle
             Log.Write("start 1.0.3.0 " + string.Join(" ", args));
 
             // Falls back to TLS 1.2 alone where the combined value is not supported.
-            try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)(0xc00 | 0x3000); }
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch (NotSupportedException) { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
             ServicePointManager.DefaultConnectionLimit = 12;
 
