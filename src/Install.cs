@@ -73,7 +73,7 @@ namespace CastleBattle
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Key))
                 {
                     k.SetValue("DisplayName", "Castle Battle");
-                    k.SetValue("DisplayVersion", "1.0.3.0");
+                    k.SetValue("DisplayVersion", Brand.Version);
                     k.SetValue("DisplayIcon", Exe + ",0");
                     k.SetValue("Publisher", "play.example");
                     k.SetValue("URLInfoAbout", "https://play.example/");

@@ -23,7 +23,7 @@ namespace CastleBattle
             AppDomain.CurrentDomain.AssemblyResolve += Runtime.Resolve;
             Directory.CreateDirectory(opt.Data);
             Log.Open(opt.Data);
-            Log.Write("start 1.0.3.0 " + string.Join(" ", args));
+            Log.Write("start " + Brand.Version + " " + string.Join(" ", args));
 
             // Falls back to TLS 1.2 alone where the combined value is not supported.
             try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }

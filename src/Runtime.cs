@@ -14,7 +14,7 @@ namespace CastleBattle
         {
             // The folder is named per wrapper version, so a new version unpacks beside the old one
             // instead of over a loaded file.
-            Bin = Path.Combine(data, "bin", "1.0.4129.50");
+            Bin = Path.Combine(data, "bin", Brand.WebView2);
             Directory.CreateDirectory(Bin);
             Write("Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.Core.dll");
             Write("WebView2Loader." + Arch() + ".dll", "WebView2Loader.dll");

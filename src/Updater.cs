@@ -53,7 +53,7 @@ namespace CastleBattle
             index = Path.Combine(opt.Data, "game.index");
             var handler = new HttpClientHandler { AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate };
             http = new HttpClient(handler) { Timeout = TimeSpan.FromMinutes(5) };
-            http.DefaultRequestHeaders.UserAgent.ParseAdd("CastleBattleWindows/1.0.3.0");
+            http.DefaultRequestHeaders.UserAgent.ParseAdd("CastleBattleWindows/" + Brand.Version);
         }
 
         // May the window read this file from here? Yes, when what is here is
@@ -139,9 +139,8 @@ namespace CastleBattle
                 }
 
                 Build = m.Build;
-                // 3 is this launcher's own build number. Portable or uninstalled copies never
-                // replace themselves.
-                if (m.LauncherBuild > 3 && !opt.Portable && Install.Installed)
+                // Portable or uninstalled copies never replace themselves.
+                if (m.LauncherBuild > Brand.Build && !opt.Portable && Install.Installed)
                 {
                     // A newer launcher is published; an installed copy replaces itself first.
                     Set(Phase.Self);
