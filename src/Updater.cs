@@ -433,17 +433,17 @@ namespace CastleBattle
             {
                 // The hash in the query is the first 16 characters, matching the form used for
                 // game files, but the full digest is checked below.
-                var n = await http.GetByteArrayAsync(opt.Origin + "/" + m.LauncherPath + "?b=" + m.LauncherSha.Substring(0, 16));
+                var exe = await http.GetByteArrayAsync(opt.Origin + "/" + m.LauncherPath + "?b=" + m.LauncherSha.Substring(0, 16));
                 string sha;
-                using (var h = SHA256.Create()) sha = Hex(h.ComputeHash(n));
-                if (sha != m.LauncherSha || n.LongLength != m.LauncherSize)
+                using (var h = SHA256.Create()) sha = Hex(h.ComputeHash(exe));
+                if (sha != m.LauncherSha || exe.LongLength != m.LauncherSize)
                 {
                     Log.Write("launcher build " + m.LauncherBuild + " refused: digest " + sha);
                     return false;
                 }
                 // The download is held entirely in memory and verified there, so nothing is
                 // written to disk until it has passed.
-                File.WriteAllBytes(tmp, n);
+                File.WriteAllBytes(tmp, exe);
                 Install.Swap(tmp);
                 Log.Write("launcher replaced by build " + m.LauncherBuild);
                 return true;
